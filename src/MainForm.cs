@@ -8,6 +8,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using NationalInstruments.DAQmx;
 using ZedGraph;
+using Label = System.Windows.Forms.Label;
 using System.Runtime.InteropServices;
 
 namespace NationalInstruments.Examples.ReadDigPort

@@ -1,0 +1,18 @@
+/* Stand-in for the performance counter calls of Windows' kernel32.dll, which Mono does not
+   have: a monotonic clock counted in nanoseconds. Loaded with LD_PRELOAD. */
+#include <stdint.h>
+#include <time.h>
+
+int QueryPerformanceCounter(int64_t *count)
+{
+    struct timespec ts;
+    clock_gettime(CLOCK_MONOTONIC, &ts);
+    *count = (int64_t)ts.tv_sec * 1000000000 + ts.tv_nsec;
+    return 1;
+}
+
+int QueryPerformanceFrequency(int64_t *frequency)
+{
+    *frequency = 1000000000;
+    return 1;
+}
