@@ -1,7 +1,10 @@
 // Drives the window as a user does, on Xvfb, through the stand-ins in stubs/.
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using NationalInstruments.Examples.ReadDigPort;
 using Xunit;
@@ -27,11 +30,92 @@ public class MainFormTests : IDisposable
         return (T)typeof(MainForm).GetField(name, Private).GetValue(form);
     }
 
+    private FileStream DataOut => (FileStream)typeof(MainForm).GetProperty("DataOut", Private).GetValue(form);
+
+    private static void WaitFor(Func<bool> done)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "timed out");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    // Records from the given input bytes with Samples at its minimum until the first batch is
+    // shown, then stops and waits for the data file to be closed. Returns the file's path.
+    private string Record(byte[] input)
+    {
+        string inputFile = Path.GetTempFileName();
+        File.WriteAllBytes(inputFile, input);
+        Environment.SetEnvironmentVariable("DAQMX_SIMULATED_INPUT", inputFile);
+        NumericUpDown samples = Field<NumericUpDown>("numericUpDownSamples");
+        samples.Value = samples.Minimum;
+        Field<Button>("recordButton").PerformClick();
+        WaitFor(() => Field<Label>("hexData").Text.StartsWith("Time: "));
+        Field<Button>("buttonStop").PerformClick();
+        WaitFor(() => DataOut != null && !DataOut.CanWrite);
+        Assert.True(Field<Button>("recordButton").Enabled);
+        return DataOut.Name;
+    }
+
     [Fact]
     public void StartListsTheDevicePortAndSelectsIt()
     {
         ComboBox channels = Field<ComboBox>("physicalChannelComboBox");
         Assert.Equal(new object[] { "Dev1/port0" }, channels.Items.Cast<object>());
         Assert.Equal(0, channels.SelectedIndex);
+    }
+
+    [Fact]
+    public void RecordWritesEachSampleAsReadWheelComputesIt()
+    {
+        byte[] input = { 0, 1, 2, 3 };
+        string path = Record(input);
+        byte[] data = File.ReadAllBytes(path);
+        File.Delete(path);
+
+        const int batch = 50;
+        Assert.NotEmpty(data);
+        Assert.Equal(0, data.Length % (batch * 10));
+        for (int i = 0; i < data.Length / 10; i++)
+        {
+            Assert.Equal((input[i % 4] & 1) == 1, BitConverter.ToBoolean(data, i * 10 + 8));
+            Assert.Equal(input[i % 4] > 1, BitConverter.ToBoolean(data, i * 10 + 9));
+            int first = i - i % batch;
+            double start = BitConverter.ToDouble(data, first * 10);
+            double step = BitConverter.ToDouble(data, first * 10 + 10) - start;
+            Assert.True(step > 0);
+            Assert.Equal(start + (i % batch) * step, BitConverter.ToDouble(data, i * 10), 1e-4);
+        }
+    }
+
+    [Fact]
+    public void RecordOnAChannelTheDeviceLacksShowsTheErrorAndStaysReady()
+    {
+        Field<ComboBox>("physicalChannelComboBox").Text = "Dev1/port9";
+        string shown = null;
+        using (System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 })
+        {
+            closer.Tick += (sender, e) =>
+            {
+                foreach (Form box in Application.OpenForms)
+                {
+                    if (box != form)
+                    {
+                        shown = (string)box.GetType().GetField("msgbox_text", Private).GetValue(box);
+                        box.Close();
+                        return;
+                    }
+                }
+            };
+            closer.Start();
+            Field<Button>("recordButton").PerformClick();
+        }
+        Assert.Contains("Dev1/port9", shown);
+        Assert.True(Field<Button>("recordButton").Enabled);
+        Assert.False(Field<Button>("buttonStop").Enabled);
+        Assert.Null(DataOut);
     }
 }
