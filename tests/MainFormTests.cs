@@ -118,4 +118,22 @@ public class MainFormTests : IDisposable
         Assert.False(Field<Button>("buttonStop").Enabled);
         Assert.Null(DataOut);
     }
+
+    [Fact]
+    public void OpenDataSelectsTheLastRecordedFile()
+    {
+        string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        string noted = Path.Combine(folder, "arguments");
+        File.WriteAllText(Path.Combine(folder, "explorer.exe"), "#!/bin/sh\necho \"$*\" >> " + noted + "\n");
+        Process.Start("chmod", "+x " + Path.Combine(folder, "explorer.exe")).WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+
+        Button open = Field<Button>("buttonOpenDataFolder");
+        open.PerformClick();
+        string path = Record(new byte[] { 1 });
+        File.Delete(path);
+        open.PerformClick();
+        WaitFor(() => File.Exists(noted) && File.ReadAllText(noted).EndsWith("\n"));
+        Assert.Equal("/select, " + path + "\n", File.ReadAllText(noted));
+    }
 }
