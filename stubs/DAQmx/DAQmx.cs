@@ -26,7 +26,7 @@ namespace NationalInstruments.DAQmx
 
         public string[] GetPhysicalChannels(PhysicalChannelTypes types, PhysicalChannelAccess access)
         {
-            return (string[])Ports.Clone();
+            return Ports;
         }
     }
 
