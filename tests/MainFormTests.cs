@@ -56,6 +56,7 @@ public class MainFormTests : IDisposable
         WaitFor(() => Field<Label>("hexData").Text.StartsWith("Time: "));
         Field<Button>("buttonStop").PerformClick();
         WaitFor(() => DataOut != null && !DataOut.CanWrite);
+        File.Delete(inputFile);
         Assert.True(Field<Button>("recordButton").Enabled);
         return DataOut.Name;
     }
