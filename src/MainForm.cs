@@ -303,9 +303,10 @@ namespace NationalInstruments.Examples.ReadDigPort
 
         private void recordButton_Click(object sender, System.EventArgs e)
         {
+            NationalInstruments.DAQmx.Task digitalReadTask = null;
             try
             {
-                NationalInstruments.DAQmx.Task digitalReadTask = new NationalInstruments.DAQmx.Task();
+                digitalReadTask = new NationalInstruments.DAQmx.Task();
                 digitalReadTask.DIChannels.CreateChannel(physicalChannelComboBox.Text,
                        "port0", ChannelLineGrouping.OneChannelForAllLines);
                 Running = true;
@@ -316,28 +317,38 @@ namespace NationalInstruments.Examples.ReadDigPort
                         string FullName = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + GetFilename();
                         // DataOut stays set after recording ends, so Open Data can still select
                         // the last file.
-                        DataOut = new FileStream(FullName, FileMode.Create, FileAccess.Write);
-                        BinaryWriter binWriter = new BinaryWriter(DataOut);
+                        FileStream dataOut = DataOut = new FileStream(FullName, FileMode.Create, FileAccess.Write);
+                        BinaryWriter binWriter = new BinaryWriter(dataOut);
                         // Stop only clears the flag, so the batch already in progress is still
-                        // read and written before the writer is disposed. Both input values are
-                        // read again on every pass, so a change made while recording applies to
-                        // the next batch.
-                        while (Running)
+                        // read and written before the writer is disposed; a newer recording's file
+                        // in DataOut ends this loop too. Both input values are read again on the UI
+                        // thread on every pass, so a change made while recording applies to the
+                        // next batch.
+                        try
                         {
-                            readWheel((int)numericUpDownSamples.Value, reader, binWriter);
-                            Thread.Sleep((int)numericUpDownDeltaSampleTime.Value);
+                            while (Running && DataOut == dataOut)
+                            {
+                                readWheel((int)(decimal)Invoke((Func<decimal>)(() => numericUpDownSamples.Value)), reader, binWriter);
+                                Thread.Sleep((int)(decimal)Invoke((Func<decimal>)(() => numericUpDownDeltaSampleTime.Value)));
+                            }
                         }
-                        // Disposing the BinaryWriter also closes the FileStream under it.
-                        binWriter.Dispose();
-                        if (DataOut != null)
-                            DataOut.Dispose();
+                        finally
+                        {
+                            // Disposing the BinaryWriter also closes the FileStream under it.
+                            binWriter.Dispose();
+                            if (dataOut != null)
+                                dataOut.Dispose();
+                            digitalReadTask.Dispose();
+                        }
                         return;
-                    });
+                    }).ContinueWith(t => MessageBox.Show(t.Exception.InnerException.Message), CancellationToken.None,
+                        TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
                 recordButton.Enabled = false;
                 buttonStop.Enabled = true;
             }
             catch (DaqException exception)
             {
+                digitalReadTask?.Dispose();
                 MessageBox.Show(exception.Message);
                 recordButton.Enabled = true;
             }
@@ -365,7 +376,7 @@ namespace NationalInstruments.Examples.ReadDigPort
                 {
                     TimeStamp = TimeStamp,
                     ChannelA = ((byVal & 0x01) == 0x01) ? true : false,
-                    ChannelB = ((byVal) > 0x01) ? true : false
+                    ChannelB = ((byVal & 0x02) == 0x02) ? true : false
                 };
                 TimeStamp += timediff;
             }
@@ -446,7 +457,7 @@ namespace NationalInstruments.Examples.ReadDigPort
             QueryPerformanceCounter(out Counter);
 
             Time.QuadPart = Counter / Frequency.QuadPart;
-            int Hours, Minutes;
+            Int64 Hours, Minutes;
             double Seconds;
             double MilliSeconds;
             Hours = (int)(Time.QuadPart / 3600);

@@ -43,6 +43,32 @@ public class MainFormTests : IDisposable
         }
     }
 
+    // Runs the action, pumping events until a message box has been shown; returns its text
+    // once it is closed.
+    private string MessageShownBy(Action action)
+    {
+        string shown = null;
+        using (System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 })
+        {
+            closer.Tick += (sender, e) =>
+            {
+                foreach (Form box in Application.OpenForms)
+                {
+                    if (box != form)
+                    {
+                        shown = (string)box.GetType().GetField("msgbox_text", Private).GetValue(box);
+                        box.Close();
+                        return;
+                    }
+                }
+            };
+            closer.Start();
+            action();
+            WaitFor(() => shown != null);
+        }
+        return shown;
+    }
+
     // Records from the given input bytes with Samples at its minimum until the first batch is
     // shown, then stops and waits for the data file to be closed. Returns the file's path.
     private string Record(byte[] input)
@@ -72,8 +98,13 @@ public class MainFormTests : IDisposable
     [Fact]
     public void RecordWritesEachSampleAsReadWheelComputesIt()
     {
-        byte[] input = { 0, 1, 2, 3 };
+        // Line 0 is A and line 1 is B; the higher lines are neither. The counter has run for 30
+        // days, past where an int count of milliseconds overflows.
+        byte[] input = { 0, 1, 2, 3, 4, 0xFC };
+        const double uptime = 30 * 24 * 3600;
+        Environment.SetEnvironmentVariable("QPC_UPTIME_OFFSET", uptime.ToString());
         string path = Record(input);
+        Environment.SetEnvironmentVariable("QPC_UPTIME_OFFSET", null);
         byte[] data = File.ReadAllBytes(path);
         File.Delete(path);
 
@@ -82,10 +113,11 @@ public class MainFormTests : IDisposable
         Assert.Equal(0, data.Length % (batch * 10));
         for (int i = 0; i < data.Length / 10; i++)
         {
-            Assert.Equal((input[i % 4] & 1) == 1, BitConverter.ToBoolean(data, i * 10 + 8));
-            Assert.Equal(input[i % 4] > 1, BitConverter.ToBoolean(data, i * 10 + 9));
+            Assert.Equal((input[i % input.Length] & 1) == 1, BitConverter.ToBoolean(data, i * 10 + 8));
+            Assert.Equal((input[i % input.Length] & 2) == 2, BitConverter.ToBoolean(data, i * 10 + 9));
             int first = i - i % batch;
             double start = BitConverter.ToDouble(data, first * 10);
+            Assert.True(start >= uptime * 1000, "stamped " + start + " ms");
             double step = BitConverter.ToDouble(data, first * 10 + 10) - start;
             Assert.True(step > 0);
             Assert.Equal(start + (i % batch) * step, BitConverter.ToDouble(data, i * 10), 1e-4);
@@ -96,28 +128,24 @@ public class MainFormTests : IDisposable
     public void RecordOnAChannelTheDeviceLacksShowsTheErrorAndStaysReady()
     {
         Field<ComboBox>("physicalChannelComboBox").Text = "Dev1/port9";
-        string shown = null;
-        using (System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 })
-        {
-            closer.Tick += (sender, e) =>
-            {
-                foreach (Form box in Application.OpenForms)
-                {
-                    if (box != form)
-                    {
-                        shown = (string)box.GetType().GetField("msgbox_text", Private).GetValue(box);
-                        box.Close();
-                        return;
-                    }
-                }
-            };
-            closer.Start();
-            Field<Button>("recordButton").PerformClick();
-        }
+        string shown = MessageShownBy(() => Field<Button>("recordButton").PerformClick());
         Assert.Contains("Dev1/port9", shown);
         Assert.True(Field<Button>("recordButton").Enabled);
         Assert.False(Field<Button>("buttonStop").Enabled);
         Assert.Null(DataOut);
+    }
+
+    [Fact]
+    public void RecordShowsAReadErrorAndClosesTheFile()
+    {
+        // An empty input is a port that gives no samples, so the first read fails.
+        string inputFile = Path.GetTempFileName();
+        Environment.SetEnvironmentVariable("DAQMX_SIMULATED_INPUT", inputFile);
+        string shown = MessageShownBy(() => Field<Button>("recordButton").PerformClick());
+        File.Delete(inputFile);
+        File.Delete(DataOut.Name);
+        Assert.Contains("no samples", shown);
+        Assert.False(DataOut.CanWrite);
     }
 
     [Fact]

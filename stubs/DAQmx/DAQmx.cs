@@ -1,7 +1,8 @@
 // Stand-in for the DAQ device driver's .NET API: it simulates one device, Dev1, with one
 // digital input port, Dev1/port0. A read takes its samples, one byte each, from the file
 // named by DAQMX_SIMULATED_INPUT, in order and starting over after its end; without the
-// variable every line reads low.
+// variable every line reads low, and from an empty file a read fails as a port that gives
+// no samples would.
 using System;
 using System.IO;
 
@@ -30,11 +31,14 @@ namespace NationalInstruments.DAQmx
         }
     }
 
-    public class Task
+    public class Task : IDisposable
     {
         public DIChannelCollection DIChannels { get; } = new DIChannelCollection();
 
         public DaqStream Stream { get; } = new DaqStream();
+
+        // The simulated device reserves nothing for a task, so there is nothing to release.
+        public void Dispose() { }
     }
 
     public class DIChannelCollection
@@ -64,6 +68,8 @@ namespace NationalInstruments.DAQmx
 
         public byte[] ReadMultiSamplePortByte(int samples)
         {
+            if (input.Length == 0)
+                throw new DaqException("Dev1/port0 gave no samples before the read timed out.");
             byte[] data = new byte[samples];
             for (int i = 0; i < samples; i++)
             {
