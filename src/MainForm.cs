@@ -375,8 +375,8 @@ namespace NationalInstruments.Examples.ReadDigPort
                 de[i] = new DataElement
                 {
                     TimeStamp = TimeStamp,
-                    ChannelA = ((byVal & 0x01) == 0x01) ? true : false,
-                    ChannelB = ((byVal & 0x02) == 0x02) ? true : false
+                    ChannelA = (byVal & 0x01) == 0x01,
+                    ChannelB = (byVal & 0x02) == 0x02
                 };
                 TimeStamp += timediff;
             }
@@ -460,13 +460,13 @@ namespace NationalInstruments.Examples.ReadDigPort
             Int64 Hours, Minutes;
             double Seconds;
             double MilliSeconds;
-            Hours = (int)(Time.QuadPart / 3600);
+            Hours = Time.QuadPart / 3600;
             Time.QuadPart = Time.QuadPart - (Hours * 3600);
-            Minutes = (int)Time.QuadPart / 60;
+            Minutes = Time.QuadPart / 60;
             Seconds = Time.QuadPart - (Minutes * 60);
             // The remainder of the counter divided by the frequency is the part below one whole
             // second, scaled here to milliseconds.
-            MilliSeconds = 1000.0 * (Counter % Frequency.QuadPart) / ((Int64)(Frequency.QuadPart));
+            MilliSeconds = 1000.0 * (Counter % Frequency.QuadPart) / Frequency.QuadPart;
 
             return Hours * 60 * 60 * 1000 + Minutes * 60 * 1000 + Seconds * 1000 + MilliSeconds;
         }
