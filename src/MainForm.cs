@@ -336,11 +336,9 @@ namespace NationalInstruments.Examples.ReadDigPort
                         {
                             // Disposing the BinaryWriter also closes the FileStream under it.
                             binWriter.Dispose();
-                            if (dataOut != null)
-                                dataOut.Dispose();
+                            dataOut.Dispose();
                             digitalReadTask.Dispose();
                         }
-                        return;
                     }).ContinueWith(t => MessageBox.Show(t.Exception.InnerException.Message), CancellationToken.None,
                         TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
                 recordButton.Enabled = false;
@@ -380,10 +378,8 @@ namespace NationalInstruments.Examples.ReadDigPort
                 };
                 TimeStamp += timediff;
             }
-            DataEventArguments dea = new DataEventArguments(de);
-
             if (UpdateData != null)
-                UpdateData(this, dea);
+                UpdateData(this, new DataEventArguments(de));
 
             if (writer != null)
             {
@@ -431,14 +427,13 @@ namespace NationalInstruments.Examples.ReadDigPort
             DateTime d = DateTime.Now;
             // The name only goes down to the second. FileMode.Create overwrites a file that
             // already has this name.
-            string res = $"wheel_{d.Year}{d.Month:00}{d.Day:00}_{d.Hour:00}{d.Minute:00}{d.Second:00}.dat";
-            return res;
+            return $"wheel_{d.Year}{d.Month:00}{d.Day:00}_{d.Hour:00}{d.Minute:00}{d.Second:00}.dat";
         }
 
         private static void openInExplorer(string path)
         {
             // The "/select," argument opens the containing folder with the file highlighted.
-            var process = System.Diagnostics.Process.Start("explorer.exe", "/select, " + path);
+            System.Diagnostics.Process.Start("explorer.exe", "/select, " + path);
         }
 
         /// <summary>
