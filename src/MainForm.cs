@@ -24,7 +24,7 @@ namespace NationalInstruments.Examples.ReadDigPort
         private System.Windows.Forms.GroupBox channelParametersGroupBox;
         private System.Windows.Forms.ComboBox physicalChannelComboBox;
         private ZedGraph.ZedGraphControl zedGraphControl1;
-        private Label hexData;
+        private Label sampleLabel;
         private System.Windows.Forms.Timer timer1;
         private Button buttonStop;
         private Label label2;
@@ -100,7 +100,7 @@ namespace NationalInstruments.Examples.ReadDigPort
             this.numericUpDownSamples = new System.Windows.Forms.NumericUpDown();
             this.physicalChannelComboBox = new System.Windows.Forms.ComboBox();            
             this.zedGraphControl1 = new ZedGraph.ZedGraphControl();
-            this.hexData = new System.Windows.Forms.Label();
+            this.sampleLabel = new System.Windows.Forms.Label();
             this.timer1 = new System.Windows.Forms.Timer(this.components);
             this.buttonStop = new System.Windows.Forms.Button();
             this.toolTip1 = new System.Windows.Forms.ToolTip(this.components);
@@ -232,14 +232,14 @@ namespace NationalInstruments.Examples.ReadDigPort
             this.zedGraphControl1.TabIndex = 3;
             this.zedGraphControl1.UseExtendedPrintDialog = true;
             // 
-            // hexData
+            // sampleLabel
             // 
-            this.hexData.AutoSize = true;
-            this.hexData.Location = new System.Drawing.Point(1131, 527);
-            this.hexData.Name = "hexData";
-            this.hexData.Size = new System.Drawing.Size(93, 32);
-            this.hexData.TabIndex = 4;
-            this.hexData.Text = "label1";
+            this.sampleLabel.AutoSize = true;
+            this.sampleLabel.Location = new System.Drawing.Point(1131, 527);
+            this.sampleLabel.Name = "sampleLabel";
+            this.sampleLabel.Size = new System.Drawing.Size(93, 32);
+            this.sampleLabel.TabIndex = 4;
+            this.sampleLabel.Text = "label1";
             // 
             // buttonStop
             // 
@@ -268,7 +268,7 @@ namespace NationalInstruments.Examples.ReadDigPort
             this.ClientSize = new System.Drawing.Size(1746, 611);
             this.Controls.Add(this.buttonOpenDataFolder);
             this.Controls.Add(this.buttonStop);
-            this.Controls.Add(this.hexData);
+            this.Controls.Add(this.sampleLabel);
             this.Controls.Add(this.zedGraphControl1);
             this.Controls.Add(this.channelParametersGroupBox);
             this.Controls.Add(this.recordButton);
@@ -419,7 +419,7 @@ namespace NationalInstruments.Examples.ReadDigPort
             }
             // Only the first sample of each batch is shown. The samples minimum of 50 means the
             // batch is never empty.
-            hexData.Text = $"Time: {e.Data[0].TimeStamp} A={e.Data[0].ChannelA} B={e.Data[0].ChannelB}";
+            sampleLabel.Text = $"Time: {e.Data[0].TimeStamp} A={e.Data[0].ChannelA} B={e.Data[0].ChannelB}";
         }
 
         private string GetFilename()

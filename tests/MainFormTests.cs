@@ -79,7 +79,7 @@ public class MainFormTests : IDisposable
         NumericUpDown samples = Field<NumericUpDown>("numericUpDownSamples");
         samples.Value = samples.Minimum;
         Field<Button>("recordButton").PerformClick();
-        WaitFor(() => Field<Label>("hexData").Text.StartsWith("Time: "));
+        WaitFor(() => Field<Label>("sampleLabel").Text.StartsWith("Time: "));
         Field<Button>("buttonStop").PerformClick();
         WaitFor(() => DataOut != null && !DataOut.CanWrite);
         File.Delete(inputFile);
